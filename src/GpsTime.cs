@@ -15,9 +15,9 @@ namespace Ems2Nov
 			//compute elapsed time and divide it by
 			//seconds in a week (7*24*3600)
 			tElapsed = tTime - tTimeOrigin;
-			// Days are divided as integers, so the result is the number of completed weeks; dates
-			// before the epoch give a negative week.
-			return (int)Math.Floor((double)(tElapsed.Days / 7));
+			// The result is the number of completed weeks; dates before the epoch give a negative
+			// week.
+			return (int)Math.Floor(tElapsed.TotalDays / 7);
 		}
 		// compute absolute Gpstime with the leap seconds
 		public static int GpsSecond(DateTime tTime, int nLeap)
@@ -31,7 +31,7 @@ namespace Ems2Nov
 			//compute elapsed time and divide it by
 			//seconds in a week (7*24*3600)
 			tElapsed = tTime - tTimeOrigin;
-			int nWeek = (int)Math.Floor((double)(tElapsed.Days / 7));
+			int nWeek = (int)Math.Floor(tElapsed.TotalDays / 7);
 			//compute elapsed seconds
 			tStep = new TimeSpan(7 * (nWeek), 0, 0, 0);
 			tElapsed -= tStep;

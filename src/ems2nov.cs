@@ -18,9 +18,9 @@ namespace Ems2Nov
 		    int nLeap=13;           //number of leap seconds (GPS time - UTC)
 			//Opening files
 			System.IO.FileStream inputFile;
-			System.IO.StreamReader srEms;
+			System.IO.StreamReader srEms = null;
 			System.IO.FileStream outputFile;
-			System.IO.StreamWriter swOutput;
+			System.IO.StreamWriter swOutput = null;
 
 			//intermediate vars
 			string sLigne;        //input buffer
@@ -67,9 +67,9 @@ namespace Ems2Nov
 					if (args.Length == 1)
 					{
 						sInput = args[0];       //input filename
-                        // The output name is cut at the first dot, not the last, so "a.b.ems"
-                        // gives "a_out.asc".
-                        int nPos = sInput.IndexOf(".",0);
+                        // The output name is cut at the first dot of the file name, not the last,
+                        // so "a.b.ems" gives "a_out.asc"; dots in folder names are not cut.
+                        int nPos = sInput.IndexOf(".",sInput.Length - System.IO.Path.GetFileName(sInput).Length);
 						if (nPos != -1)
 						{
                             sOutput = sInput.Remove(nPos, sInput.Length - nPos);
@@ -103,6 +103,9 @@ namespace Ems2Nov
                                     break;
                                 //line number incremented
                                 ++nLigne;
+                                // An empty line, such as a trailing blank line, holds no record.
+                                if (sLigne.Length == 0)
+                                    continue;
 
                                 // ******** parsing of input string
                                 nSvId = Convert.ToInt32(sLigne.Remove(3, sLigne.Length - 3));
@@ -202,8 +205,8 @@ namespace Ems2Nov
                             }
                             //closing files
                             srEms.Close();
-                            // Closing the writer flushes buffered lines. On an exception neither
-                            // stream is closed, so buffered output can be lost.
+                            // Closing the writer flushes buffered lines; on an exception the catch
+                            // block closes both streams, so lines already converted are kept.
                             swOutput.Close();
 
                             Console.WriteLine("EMS2NOV: Processing finished");
@@ -216,6 +219,10 @@ namespace Ems2Nov
 				}
 				catch (Exception e)
 				{
+					if (srEms != null)
+						srEms.Close();
+					if (swOutput != null)
+						swOutput.Close();
 					exErreur = e.ToString();
 					// Errors are told apart by searching the exception text for type names rather
 					// than by catching each type.

@@ -37,12 +37,13 @@ namespace Ems2Nov.Tests
             return output.ToString();
         }
 
-        // Also checks the week taken modulo 1024 and the 63-character first payload padded with "0".
+        // Also checks the week taken modulo 1024, the 63-character first payload padded with "0"
+        // and a trailing empty line skipped.
         [Fact]
         public void Oem3WritesOneFrmaLinePerRecord()
         {
             string output = Path.Combine(dir, "out.asc");
-            Assert.Contains("Processing finished", Run(Input(Line1, Line2), output, "3", "13"));
+            Assert.Contains("Processing finished", Run(Input(Line1, Line2, ""), output, "3", "13"));
             Assert.Equal(new[] { Frma1, Frma2 }, File.ReadAllLines(output));
         }
 
@@ -91,6 +92,14 @@ namespace Ems2Nov.Tests
                 : input == "bad" ? Input(Line1, "12X" + Line2.Substring(3)) : Input(Line1);
             string printed = Run(path, Path.Combine(dir, "out.asc"), type, leap);
             Assert.Contains(error + Environment.NewLine + "EMS2NOV: Processing aborted", printed);
+        }
+
+        [Fact]
+        public void BadLineKeepsLinesConvertedBeforeIt()
+        {
+            string output = Path.Combine(dir, "out.asc");
+            Run(Input(Line1, "12X" + Line2.Substring(3)), output, "3", "13");
+            Assert.Equal(new[] { Frma1 }, File.ReadAllLines(output));
         }
 
         [Fact]
