@@ -139,7 +139,7 @@ namespace Ems2Nov
 
                                 //some pretreatment of inputs
                                 tTimeStamp = new System.DateTime(nYear + 2000, nMonth, nDay, nHour, nMin, nSec);
-                                if (sLigne[0].ToString() == " ")
+                                if (sLigne[0] == ' ')
                                     sLigne = sLigne.Remove(0, 1);
                                 // A 63-character payload is padded with one "0" to 64 characters.
                                 if (sLigne.Length == 63)
@@ -164,9 +164,9 @@ namespace Ems2Nov
                                     case 3:
                                         //compute Log header
                                         sOut = "$FRMA,";
-                                        sOut += Convert.ToInt32(nGpsWeek) + ",";
-                                        sOut += Convert.ToInt32(nGpsSecond) + ".000,";
-                                        sOut += Convert.ToInt32(nSvId) + ",";
+                                        sOut += nGpsWeek + ",";
+                                        sOut += nGpsSecond + ".000,";
+                                        sOut += nSvId + ",";
                                         // These header fields are not present in the EMS record,
                                         // so fixed values are written.
                                         sOut += "80811F14,250,"; //hardcoded these values (they are not known for EMS)
@@ -179,11 +179,11 @@ namespace Ems2Nov
                                     case 4:
                                         //compute Log header
                                         sOut = "RAWWAASFRAMEA,COM1,0,66.0,SATTIME,";
-                                        sOut += Convert.ToInt32(nGpsWeek) + ",";
-                                        sOut += Convert.ToInt32(nGpsSecond) + ".000,";
+                                        sOut += nGpsWeek + ",";
+                                        sOut += nGpsSecond + ".000,";
                                         sOut += "00000000,58e4,0;23,";
-                                        sOut += Convert.ToInt32(nSvId) + ",";
-                                        sOut += Convert.ToInt32(nChannel) + ",";
+                                        sOut += nSvId + ",";
+                                        sOut += nChannel + ",";
                                         // Substring throws if fewer than 58 payload characters
                                         // remain; that exception is reported only as an abort.
                                         sOut = sOut + sLigne.Substring(0, 58).ToLower() + ",23";
@@ -213,8 +213,7 @@ namespace Ems2Nov
                             break;
                         //write exception
                         default:
-                            Exception ex = new Exception("Novatel unknown log type");
-                            throw ex;
+                            throw new Exception("Novatel unknown log type");
                     }
 				}
 				catch (Exception e)
