@@ -300,30 +300,30 @@ namespace Ems2Nov
         public static void WriteLogWithCrc(string sLog, System.IO.StreamWriter sw)
         {
             //compute CRC
-            int[] x = new int[8];
+            int[] x;
             // The first character (the "$") is skipped, so the checksum covers only the text after
             // it.
             x = ComputeCrc(sLog.Substring(1));
             //Convert to Hex
-            int[] ls = new int[4];
-            ls[0] = x[0];
-            ls[1] = x[1];
-            ls[2] = x[2];
-            ls[3] = x[3];
             int[] ms = new int[4];
-            ms[0] = x[4];
-            ms[1] = x[5];
-            ms[2] = x[6];
-            ms[3] = x[7];
-            // x[0] is the most significant bit, so x[0..3] is the high nibble even though it is
-            // named ls; the high digit is written first.
+            ms[0] = x[0];
+            ms[1] = x[1];
+            ms[2] = x[2];
+            ms[3] = x[3];
+            int[] ls = new int[4];
+            ls[0] = x[4];
+            ls[1] = x[5];
+            ls[2] = x[6];
+            ls[3] = x[7];
+            // x[0] is the most significant bit, so x[0..3] is the high nibble; the high digit is
+            // written first.
             int CRCH = BinToDec(ms);
             int CRCL = BinToDec(ls);
 
             //write to stream
             sw.Write("$");
             // Each nibble becomes one hex digit, so a checksum of 0x3A is written as "*3A".
-            sLog = sLog.Substring(1) + "*" + DecToHex(CRCL) + DecToHex(CRCH);
+            sLog = sLog.Substring(1) + "*" + DecToHex(CRCH) + DecToHex(CRCL);
             sw.WriteLine(sLog);
         }
 
@@ -337,9 +337,7 @@ namespace Ems2Nov
             double dTemp = n;
             // Bits are found by repeated halving: 6 gives 0,0,0,0,0,1,1,0.
             for (int i = 7; dTemp != 0; dTemp /= 2, i--)
-                if (dTemp / 2 == (int)(dTemp / 2))
-                    dTemp = dTemp;
-                else
+                if (dTemp / 2 != (int)(dTemp / 2))
                 {
                     BinValue[i] = 1;
                     dTemp--;
@@ -479,7 +477,7 @@ namespace Ems2Nov
             // convert string to byte array
             byte[] sc = new byte[sBuffer.Length];
             for (int i = 0; i < sBuffer.Length; i++)
-                sc[i] = (byte)System.Convert.ToChar(sBuffer.Substring(i, 1));
+                sc[i] = (byte)sBuffer[i];
 
             // Bytes are processed in order from index 0 up; the CRC starts at 0 and no final XOR
             // is applied.
