@@ -10,7 +10,7 @@ namespace Ems2Nov
 			//from UTC to GPS time the leap seconds have to be added
 			tTime = tTime.AddSeconds(nLeap);
 			DateTime tTimeOrigin = new System.DateTime(1980, 1, 6, 0, 0, 0);
-			TimeSpan tElapsed = new System.TimeSpan();
+			TimeSpan tElapsed;
 
 			//compute elapsed time and divide it by
 			//seconds in a week (7*24*3600)
@@ -25,8 +25,8 @@ namespace Ems2Nov
 			//from UTC to GPS time the leap seconds have to be added
 			tTime = tTime.AddSeconds(nLeap);
 			DateTime tTimeOrigin = new System.DateTime(1980, 1, 6, 0, 0, 0);
-			TimeSpan tElapsed = new System.TimeSpan();
-			TimeSpan tStep = new System.TimeSpan();
+			TimeSpan tElapsed;
+			TimeSpan tStep;
 
 			//compute elapsed time and divide it by
 			//seconds in a week (7*24*3600)
