@@ -370,8 +370,7 @@ namespace Ems2Nov
         {
             int x1 = HexToDec(c1);
             int x2 = HexToDec(c2);
-            int[] tTemp = IntToBin(x1 * 16 + x2);
-            return tTemp;
+            return IntToBin(x1 * 16 + x2);
         }
 
 
@@ -439,7 +438,7 @@ namespace Ems2Nov
             char[] tc = sIn.ToCharArray();
             //xor each character
             for (int i = 0; i < tc.Length; i++)
-                iResult = Xor(iResult, IntToBin(Convert.ToInt32(tc[i])));
+                iResult = Xor(iResult, IntToBin(tc[i]));
             return iResult;
         }
 
@@ -447,13 +446,13 @@ namespace Ems2Nov
         private static uint CRC32Value(int i)
         {
             uint ulCRC;
-            uint uli = Convert.ToUInt32(i);
+            uint uli = (uint)i;
             // Reflected CRC-32 polynomial; each call runs eight shift steps for one byte value.
             ulCRC = 0xEDB88320; //CRC32 polynomial
 
             for (int j = 8; j > 0; j--)
             {
-                if (Convert.ToBoolean(uli & 1))
+                if ((uli & 1) != 0)
                     uli = ((uli >> 1) ^ ulCRC);
                 else
                     uli >>= 1;
@@ -471,7 +470,7 @@ namespace Ems2Nov
             uint ulLen;             // length of stream
 
             // store length of octet stream to ulCount
-            ulCount = System.Convert.ToUInt32(sBuffer.Length);
+            ulCount = (uint)sBuffer.Length;
             ulLen = ulCount;
 
             // convert string to byte array
